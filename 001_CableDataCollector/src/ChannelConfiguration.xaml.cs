@@ -97,6 +97,8 @@ namespace CableDataCollector
                         return;
                     }
                 }
+                // The list now selected, which after "Other..." is the phase list just added.
+                runData.PhaseName = ((PhaseList)cboPhaseListTPC.SelectedItem).Items;
                 if (runData.CurrentConfiguration.PhaseType.ToString().Equals("Single Phase"))
                 {
                     cboPhaseItemCh1.IsEnabled = true;

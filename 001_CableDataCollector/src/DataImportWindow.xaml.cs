@@ -93,6 +93,12 @@ namespace CableDataCollector
         /// <param name="e">auto-generated code</param>
         void btnOK_Click(object sender, RoutedEventArgs e)
         {
+            // The choices reach the job details; setting the customer picks the circuit again, so
+            // the chosen one is kept first.
+            string circuit = _importer.SelectedCircuit;
+            _runData.Customer = _importer.SelectedCustomer;
+            _runData.CircuitID = circuit;
+
             // DialogResult can only be set on a window opened with ShowDialog; otherwise it
             // throws.
             this.DialogResult = true;

@@ -1080,6 +1080,10 @@ namespace CableDataCollector
             if (!string.IsNullOrEmpty(dlg.FileName))
             {
                 this.mRun.Importer.GetImportDataFromFile(dlg.FileName);
+
+                DataImportWindow importWindow = new DataImportWindow(mRun, mRun.Importer);
+                importWindow.Owner = this;
+                importWindow.ShowDialog();
             }
         }
 

@@ -411,7 +411,7 @@ namespace CableDataCollector
         /// byte is 1, and the 10-byte frame has a 0x00 pad at index 8. dataLength above 264
         /// overruns the 270-byte array.
         /// </summary>
-        public bool SendCommand(byte command, byte[] data, int dataLength, ref byte[] responseData, int timeout)
+        public bool SendCommand(byte command, byte[] data, int dataLength, ref byte[] responseData, int timeout = 0)
         {
 
             if (logObj.LogLevel == Constants.LogLevelValues.Verbose)
@@ -466,7 +466,7 @@ namespace CableDataCollector
         }
 
         //Sends commands where there is no length or reserved bytes. 
-        public bool SendCommandNoLength(byte command, byte[] data, ref byte[] responseData, int timeout) {
+        public bool SendCommandNoLength(byte command, byte[] data, ref byte[] responseData, int timeout = 0) {
             if (logObj.LogLevel == Constants.LogLevelValues.Verbose)
             {
                 logObj.AddEntry("Sending Command: 0x" + command.ToString("X2", CultureInfo.CurrentCulture));
@@ -614,7 +614,7 @@ namespace CableDataCollector
                     }//End while loop to parse buffer
                 }//End Serial port read did get data
                 TimeSpan elapsed = DateTime.Now - start;
-                timeSoFar = elapsed.Milliseconds + (elapsed.Seconds * 1000);
+                timeSoFar = (int)elapsed.TotalMilliseconds;
             }//End while loop waiting for result
             mLastError = "Send Command: Failed to get response (after " + timeSoFar.ToString(CultureInfo.CurrentCulture) + " ms) to command: 0x" + command.ToString("X2", CultureInfo.CurrentCulture);
             logObj.AddEntry(mLastError);

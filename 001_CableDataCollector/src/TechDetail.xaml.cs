@@ -9,7 +9,7 @@ namespace CableDataCollector
     public partial class TechDetail : UserControl
     {
         /// <summary>
-        /// Holds only the customer combobox, which gets no items here.
+        /// Holds only the customer combobox, whose items are the imported customers.
         /// </summary>
         public TechDetail()
         {

@@ -34,4 +34,15 @@ namespace CableDataCollector
 			return Colors.White;
 		}
 	}
+
+	internal class BubblePaletteProvider : PaletteProviderBase
+	{
+		/// <summary>
+		/// Phase chart points are coloured by the polarity of their amplitude.
+		/// </summary>
+		public override Nullable<Color> GetColor(IRenderableSeries series, double xValue, double yValue)
+		{
+			return yValue < 0 ? Colors.DeepSkyBlue : Colors.Orange;
+		}
+	}
 }
