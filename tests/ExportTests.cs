@@ -55,6 +55,24 @@ namespace CableDataCollector.Tests
             }
         }
 
+        /// <summary>
+        /// Exports a capture written as above, and reads back its metadata.
+        /// </summary>
+        private static MetaData Export(string phaseType, int channels, out Worker worker)
+        {
+            Config config = TestConfig.Load();
+            RunData run = NewRun(config, phaseType);
+            worker = new Worker(config, new BackgroundWorker(), run);
+            WriteCapture(worker, channels);
+
+            worker.Export();
+
+            Assert.Equal(new FileInfo(run.FileName).FullName, worker.SavedFile.FullName);
+            var metaData = new MetaData();
+            metaData.DeserializeMetaData(worker.SavedFile.FullName, ref metaData);
+            return metaData;
+        }
+
         private static string Md5(ZipEntry entry)
         {
             using (var stream = new MemoryStream())
@@ -68,16 +86,8 @@ namespace CableDataCollector.Tests
         [Fact]
         public void ThreePhaseExportPacksAnArchiveForEachPhase()
         {
-            Config config = TestConfig.Load();
-            RunData run = NewRun(config, "Three Phase");
-            var worker = new Worker(config, new BackgroundWorker(), run);
-            WriteCapture(worker, 3);
-
-            worker.Export();
-
-            Assert.Equal(new FileInfo(run.FileName).FullName, worker.SavedFile.FullName);
-            var metaData = new MetaData();
-            metaData.DeserializeMetaData(worker.SavedFile.FullName, ref metaData);
+            Worker worker;
+            MetaData metaData = Export("Three Phase", 3, out worker);
             using (ZipFile zip = ZipFile.Read(worker.SavedFile.FullName))
             {
                 Assert.Equal(new[] { "S1_C1_001.xml", "S1_C1_L1_001.zip", "S1_C1_L2_001.zip", "S1_C1_L3_001.zip" },
@@ -104,15 +114,8 @@ namespace CableDataCollector.Tests
         [Fact]
         public void SinglePhaseExportPacksOneArchive()
         {
-            Config config = TestConfig.Load();
-            RunData run = NewRun(config, "Single Phase");
-            var worker = new Worker(config, new BackgroundWorker(), run);
-            WriteCapture(worker, 1);
-
-            worker.Export();
-
-            var metaData = new MetaData();
-            metaData.DeserializeMetaData(worker.SavedFile.FullName, ref metaData);
+            Worker worker;
+            MetaData metaData = Export("Single Phase", 1, out worker);
             using (ZipFile zip = ZipFile.Read(worker.SavedFile.FullName))
             {
                 Assert.Equal(new[] { "S1_C1_001.xml", "S1_C1_L1_001.zip" }, zip.EntryFileNames.OrderBy(n => n));
