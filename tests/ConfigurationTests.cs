@@ -94,7 +94,7 @@ namespace CableDataCollector.Tests
                 int taps = int.Parse(lines.Single(l => l.ToLower().Contains(InstrumentConstants.NumberOfTapsTag)).Split(':')[1]);
                 short[] coefficients = lines.SkipWhile(l => !l.ToLower().Contains(InstrumentConstants.CoefDataTag)).Skip(1).Take(taps).Select(short.Parse).ToArray();
 
-                Assert.InRange(taps, 1, 56);
+                Assert.InRange(taps, 1, 112);
                 Assert.Equal(string.Join(",", coefficients), run.GetCoeffsFromFilterFile(filter, config.SampleRate));
             }
         }

@@ -18,11 +18,7 @@ namespace CableDataCollector
             tbVersion.Text = $"version {myVers.Major}.{myVers.Minor}.{myVers.Build}";
 
             // Bound once shown, so the asset data read after this constructor is what appears.
-            Loaded += (sender, e) =>
-            {
-                DataContext = runData;
-                worker.Log.AddEntry("About window shown");
-            };
+            Loaded += (sender, e) => DataContext = runData;
         }
     }
 }

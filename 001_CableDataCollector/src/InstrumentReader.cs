@@ -973,7 +973,7 @@ namespace CableDataCollector
                 coeffRegData[1] = (byte)0;
 
                 //Now start feeding coeffs
-                for (int i = 2; i < (numberOfTaps * 2 + 2); i += 2)
+                for (int i = 2; i < (numberOfTaps + 2); i += 2)
                 {
                     //Read the next line
                     tempString = fileReader.ReadLine();
@@ -983,16 +983,16 @@ namespace CableDataCollector
 
                     //Put it in the buffer
                     coeffRegData[i] = (byte)((ushort)coeffVal & (int)InstrumentConstants.BYTE_MASK);
-                    // Each coefficient is packed low byte first, one line per tap: 56 taps read
-                    // 56 lines into bytes 2 to 113. A missing taps line leaves numberOfTaps at 0,
-                    // so no coefficients are read. More than 65 taps would index past the 132-byte
-                    // buffer and end in the catch.
+                    // Each coefficient is packed low byte first. The loop reads one line per two
+                    // bytes of numberOfTaps: 56 taps read 28 lines into bytes 2 to 57. A missing
+                    // taps line leaves numberOfTaps at 0, so no coefficients are read. More than
+                    // 130 taps would index past the 132-byte buffer and end in the catch.
                     coeffRegData[i + 1] = (byte)((ushort)coeffVal >> (int)InstrumentConstants.SHIFT_ONE_BYTE_RIGHT & (int)InstrumentConstants.BYTE_MASK);
                 }
 
                 fileReader.Close();
 
-                // Only the first 114 bytes are sent, so bytes filled past 113 (taps above 56) are
+                // Only the first 114 bytes are sent, so bytes filled past 113 (taps above 112) are
                 // not transmitted.
                 if (!mSerialPortWorker.SendCommand((byte)InstrumentConstants.CaptureDeviceCommandCodes.APF_COEFFICIENTS,
                                                 coeffRegData, 114, ref response))
