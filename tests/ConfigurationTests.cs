@@ -49,6 +49,11 @@ namespace CableDataCollector.Tests
             config.UserAddedConfig.SortVoltageList(config.Voltages);
 
             Assert.Equal(new[] { "0.4kV", "3.3kV", "6.6kV", "11.0kV", "15.0kV", "20.0kV", "33.0kV", "Other..." }, config.Voltages);
+
+            // A voltage that stands after Other is sorted in, and Other still goes last.
+            var voltages = new List<string> { "11.0kV", "Other...", "6.6kV" };
+            config.UserAddedConfig.SortVoltageList(voltages);
+            Assert.Equal(new[] { "6.6kV", "11.0kV", "Other..." }, voltages);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using CableDataCollector;
@@ -44,7 +45,18 @@ namespace CableDataCollector.Tests
             double rms;
             string file = WaveformFile(false, out rms);
 
-            Tuple<bool, float> result = Python.GetPdNoise(40, 6, 500, file);
+            // The script writes a dot-decimal value, whatever the machine's culture.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Tuple<bool, float> result;
+            try
+            {
+                result = Python.GetPdNoise(40, 6, 500, file);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.False(result.Item1);
             // 500 uV a count, less the 6 dB gain.

@@ -17,12 +17,14 @@ namespace CableDataCollector.Tests
             config.Filter2FileName = TestConfig.Filter("1.8MHz");
             config.WitnessFacilityLabelName = "Witness";
             config.PhaseReferenceConnected = true;
-            var run = new RunData(config) { Ch1Phase = "R", Ch2Phase = "Y", Ch3Phase = "B" };
+            // The top bit of the serial marks a beta unit.
+            var run = new RunData(config) { Ch1Phase = "R", Ch2Phase = "Y", Ch3Phase = "B", CaseSerial = 0x8005 };
             run.DatafileMd5Sums.AddRange(new[] { "c3VtMQ==", "c3VtMg==", "c3VtMw==" });
             string folder = TestConfig.NewFolder();
             string xml = Path.Combine(folder, "S1_C1_001.xml");
             string zipFile = Path.Combine(folder, "S1_C1_001.zip");
             run.ExportToXMLFile(xml);
+            Assert.Contains("<HardwareSerialNumber>0005 (BETA unit)</HardwareSerialNumber>", File.ReadAllText(xml));
             using (var zip = new ZipFile())
             {
                 zip.AddFile(xml, "");

@@ -205,7 +205,7 @@ namespace CableDataCollector
             this.txtReportArea.AppendText("\rData Statistics\r");
             this.txtReportArea.AppendText(
                 "Data Capture Duration (hh:mm:ss): "
-                + new DateTime(captureDuration.Ticks).ToString("HH:mm:ss", CultureInfo.CurrentCulture) + "\r");
+                + string.Format(CultureInfo.CurrentCulture, "{0:00}:{1:mm\\:ss}", (int)captureDuration.TotalHours, captureDuration) + "\r");
             this.txtReportArea.AppendText("Number of Events Captured: " + this.runData.EventsCounter + "\r");
             // WaveformCounter must hold at least three entries, one per channel.
             this.txtReportArea.AppendText("Number of Waveforms Captured on Channel 1: " + this.runData.WaveformCounter[0] + "\r");

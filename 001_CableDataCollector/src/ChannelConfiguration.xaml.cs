@@ -88,6 +88,8 @@ namespace CableDataCollector
                         cboPhaseListTPC.SelectedIndex = runData.CurrentConfiguration.Phases.Count - 2;
                         cboPhaseListTPC.Items.Refresh();
                         runData.CurrentConfiguration.UserAddedConfig.EndEdit();
+                        // This call goes on with the new phase list, not "Other...".
+                        phase = (PhaseList)cboPhaseListTPC.SelectedItem;
                     }
                     else //safety
                     {

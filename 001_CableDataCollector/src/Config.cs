@@ -566,8 +566,6 @@ namespace CableDataCollector
         /// </summary>
         public void CancelEdit()
         {
-            this.IsChanged = false;
-
             this.EngineerName = this.mSnapshot.EngineerName;
             this.RootFolder = this.mSnapshot.RootFolder;
             this.Filter1FileName = this.mSnapshot.Filter1FileName;
@@ -575,6 +573,9 @@ namespace CableDataCollector
             this.CableLengthUnit = this.mSnapshot.CableLengthUnit;
             this.WitnessFacilityLabelName = this.mSnapshot.WitnessFacilityLabelName;
             this.SourceFrequency = this.mSnapshot.SourceFrequency;
+
+            // Cleared after the restore, whose notifications set it again.
+            this.IsChanged = false;
         }
 
         /// <summary>

@@ -113,10 +113,10 @@ namespace CableDataCollector
         }
 
         /// <summary>
-        /// This is static, so every waveform series on every instance shares this style and
-        /// palette.
+        /// Each read gives a new series, so every waveform on every instance is drawn by its own
+        /// series, all with this style and palette.
         /// </summary>
-        private static readonly FastLineRenderableSeries RenderableSeries = new FastLineRenderableSeries
+        private static FastLineRenderableSeries RenderableSeries => new FastLineRenderableSeries
         {
             PaletteProvider = new WaveformPaletteProvider(),
             BorderBrush = Brushes.White,
@@ -126,7 +126,7 @@ namespace CableDataCollector
         };
 
         
-        private static readonly XyScatterRenderableSeries Scatter = new XyScatterRenderableSeries()
+        private static XyScatterRenderableSeries Scatter => new XyScatterRenderableSeries()
         {
             PaletteProvider = new BubblePaletteProvider(),
             BorderBrush = Brushes.White,

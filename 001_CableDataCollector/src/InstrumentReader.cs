@@ -420,7 +420,10 @@ namespace CableDataCollector
             mCurrentConfig.PhaseReferenceConnected = false;
 
             //First we obtain the Asset Data from the instrument
-            GetAssetDataFromInstrument();
+            if (!GetAssetDataFromInstrument())
+            {
+                return Constants.WorkerStatusValues.Failed;
+            }
 
             //Let's check connections
             status = CheckConnections();
@@ -1024,6 +1027,8 @@ namespace CableDataCollector
 
             DateTime begin = DateTime.Now;
             bool firstExtract = false;
+            // The phase/amplitude graph shows this capture's events only.
+            _phasedata.Clear();
             BinaryWriter binaryWriter;
             try
             {
@@ -1071,8 +1076,6 @@ namespace CableDataCollector
                             binaryWriter.Write(response, 0, length);
 
                             // Each event is also kept in _phasedata for the phase/amplitude graph.
-                            // Nothing in this class clears that list, so it holds events from
-                            // every raw capture this instance has run.
                             _phasedata.Add(response);
 
                             //Book keep the number of events captured
@@ -1091,7 +1094,7 @@ namespace CableDataCollector
 
                     //Work out progress and send to the UI
                     TimeSpan methodDuration = DateTime.Now - begin;
-                    timeElapsed = methodDuration.Milliseconds + (methodDuration.Seconds * 1000) + (methodDuration.Minutes * 60000);
+                    timeElapsed = (long)methodDuration.TotalMilliseconds;
                     // Progress is capped at 100%; 45 s into a 60 s period reports 75.
                     float progress = (float)timeElapsed / ((float)eventCapturePeriod * 1000);
                     if (progress > 1)
@@ -1227,11 +1230,12 @@ namespace CableDataCollector
                 Thread.Sleep((int)InstrumentConstants.Timeout.CLEAR_WAVEFORM);
 
                 //Now get the 8 waveform blocks for each channel and put them in the right place in the data stream
-                for (int channel = 0; channel < numberOfChannels; channel++)
+                for (int channel = 0; channel < numberOfChannels && attemptCounter < 2; channel++)
                 {
-                    // attemptCounter restarts for each channel and counts block timeouts. A
-                    // timed-out block is requested again. A second timeout anywhere in the same
-                    // channel ends both this loop and the outer waveform loop.
+                    // attemptCounter restarts for each channel and counts block timeouts and
+                    // failed requests. A failed block is requested again. A second failure
+                    // anywhere in the same channel ends both this loop and the outer waveform
+                    // loop.
                     attemptCounter = 0;
                     byte waveformSequence = 0;
 
@@ -1246,8 +1250,9 @@ namespace CableDataCollector
                         {
                             Thread.Sleep((int)InstrumentConstants.Timeout.GET_WAVEFORM); //The instrument could be busy
                             mCurrentWorker.Log.AddEntry("Get waveform 0x40");
-                            // A failed request sleeps for GET_WAVEFORM and asks for the same block
-                            // again without adding to attemptCounter.
+                            // A failed request sleeps for GET_WAVEFORM, counts as an attempt and
+                            // asks for the same block again.
+                            attemptCounter++;
                             continue;
                         }
 
@@ -1379,7 +1384,12 @@ namespace CableDataCollector
                         mCurrentWorker.waveformCounter[channel]++;
                     }
                 }
-                waveformToGet++;
+                // A waveform that a channel failed to read is incomplete, so it is not counted
+                // or written.
+                if (attemptCounter < 2)
+                {
+                    waveformToGet++;
+                }
 
                 // Progress counts whole waveforms, e.g. 25 of a MaxWaveformCount of 100 reports
                 // 25.
@@ -1437,8 +1447,8 @@ namespace CableDataCollector
             }
             catch (Exception ex)
             {
-                mLastError = "Writing Waveform to file: " + fileName + " - " + ex.Message;
-                mCurrentWorker.Log.AddEntry("Writing Waveform file: " + fileName, ex);
+                mLastError = "Writing Waveform to file: " + string.Join(", ", fileName) + " - " + ex.Message;
+                mCurrentWorker.Log.AddEntry("Writing Waveform file: " + string.Join(", ", fileName), ex);
                 mCurrentWorker.OverallStatus = Constants.WorkerStatusValues.Failed;
                 return;
             }
@@ -1761,6 +1771,10 @@ namespace CableDataCollector
                                                assetRegData, 1, ref response2))
                 {
                     mCurrentWorker.Log.AddEntry(mLastError, "");
+                    if (portWasClosed)
+                    {
+                        mSerialPortWorker.Close();
+                    }
                     return false;
                 }
 

@@ -82,6 +82,11 @@ namespace CableDataCollector
         {
             // Enabling OK is the signal OnClosing uses to let the window close.
             btnOK.IsEnabled = true;
+            // An exception thrown by the update ends the work without Start's own messages.
+            if (e.Error != null)
+            {
+                Utils.ShowError("Updating of your instrument failed. Please Contact Contoso Instruments Customer Support for assistance on this matter.\n\n" + e.Error.Message);
+            }
         }
 
         // Handle the closing event with regards to what window we are currently in.
@@ -91,10 +96,11 @@ namespace CableDataCollector
             if (!btnOK.IsEnabled)
             {
                 // While OK is still disabled the update is running, so every close attempt is
-                // cancelled.
-                base.OnClosing(e);
+                // cancelled, and the Closing handler keeps the release note.
                 e.Cancel = true;                
+                return;
             }
+            base.OnClosing(e);
         }
 
         #endregion

@@ -67,7 +67,7 @@ namespace CableDataCollector
         [SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
         public void Start()
         {
-            // Set when either stage fails, and used to choose the final message.
+            // Set when unpacking or either stage fails, and used to choose the final message.
             bool fail = false;
 
             // Open Port
@@ -75,32 +75,38 @@ namespace CableDataCollector
                                     runData.CurrentConfiguration.SerialStopBits, runData.CurrentConfiguration.DefaultReadTimeout, runData.CurrentConfiguration.DefaultWriteTimeout, cWorker.Log);
             serialPortWorker.Open(runData.CurrentConfiguration.ActiveInstrumentPort);
 
-            // Unzip Images
-            if (UnzipImages())
+            try
             {
-                // Update Micro
-                if (!UpdateMicroCode())
+                // Unzip Images
+                if (UnzipImages())
                 {
-                    Utils.ShowError("Stage 1 update of the instruments firmware failed. Please contact Contoso Instruments Product Support for assistance.");
-                    fail = true;
+                    // Update Micro
+                    if (!UpdateMicroCode())
+                    {
+                        Utils.ShowError("Stage 1 update of the instruments firmware failed. Please contact Contoso Instruments Product Support for assistance.");
+                        fail = true;
+                    }
+                    else
+                    {
+                        // Update FPGA
+                        if (!UpdateFPGA())
+                        {
+                            Utils.ShowError("Stage 2 update of the instruments firmware failed. Please contact Contoso Instruments Product Support for assistance.");
+                            fail = true;
+                        }
+                    }
                 }
                 else
                 {
-                    // Update FPGA
-                    if (!UpdateFPGA())
-                    {
-                        Utils.ShowError("Stage 2 update of the instruments firmware failed. Please contact Contoso Instruments Product Support for assistance.");
-                        fail = true;
-                    }
+                    Utils.ShowError("An error occured when processing the update files. Please contact Contoso Instruments Product Support for assistance.");
+                    fail = true;
                 }
             }
-            else
+            finally
             {
-                Utils.ShowError("An error occured when processing the update files. Please contact Contoso Instruments Product Support for assistance.");
+                // Close Port
+                serialPortWorker.Close();
             }
-
-            // Close Port
-            serialPortWorker.Close();
 
 
             if(fail)
@@ -305,9 +311,10 @@ namespace CableDataCollector
                 }
             }
 
-            // Make a buffer to keep the new image in
-            imageBuffer = new byte[microStream.Length];
-            imageSize = microStream.Length;
+            // Make a buffer to keep the new image in. Like the FPGA image it is rounded up to whole
+            // blocks, so the last block is padded with zeros.
+            imageBuffer = new byte[(microStream.Length + SEGMENT_SIZE - 1) / SEGMENT_SIZE * SEGMENT_SIZE];
+            imageSize = imageBuffer.Length;
 
             // Get the image
             bWorker.ReportProgress(20, "Reading Image");

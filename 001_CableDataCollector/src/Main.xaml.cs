@@ -196,8 +196,8 @@ namespace CableDataCollector
                         return;
                     }
 
-                    mWork.Log.AddEntry(string.Format(CultureInfo.CurrentCulture, "Port changed to {0}", workingPort));
                     workingPort = mWork.FindPort();
+                    mWork.Log.AddEntry(string.Format(CultureInfo.CurrentCulture, "Port changed to {0}", workingPort));
                 }
 
                 // The PropertyChanged handler is attached by now, so any change notification from
@@ -223,7 +223,7 @@ namespace CableDataCollector
 
                     // Only the whole part of the version counts. "1.7" floors to 1 and warns;
                     // "2.0" does not.
-                    if (1 == Math.Floor(Convert.ToDouble(this.mRun.MicroCodeVersion)))
+                    if (1 == Math.Floor(Convert.ToDouble(this.mRun.MicroCodeVersion, CultureInfo.InvariantCulture)))
                     {
                         // no longer just for M0 instruments, it is for pre-release instruments (hardware or software)
                         Utils.ShowWarning("It appears that the attached instrument contains initial release hardware and firmware. Please contact Northwind Instruments Product Support for assistance in getting your instrument upgraded", MessageBoxButton.OK);
@@ -250,10 +250,11 @@ namespace CableDataCollector
         /// </summary>
         private bool CheckAllPassFilterPresent()
         {
-            // The Filters folder is looked for under the current directory. The first .coe file
-            // whose name contains "allpass" in any case wins.
-            DirectoryInfo filterFolder = new DirectoryInfo(Directory.GetCurrentDirectory() + "\\Filters");
-            FileInfo[] fileList = filterFolder.GetFiles("*.coe");
+            // The Filters folder is looked for in the application folder; a missing folder is
+            // reported as a missing filter. The first .coe file whose name contains "allpass" in
+            // any case wins.
+            DirectoryInfo filterFolder = new DirectoryInfo(Utils.GetApplicationFolder() + "\\Filters");
+            FileInfo[] fileList = filterFolder.Exists ? filterFolder.GetFiles("*.coe") : new FileInfo[0];
 
             foreach (var file in fileList)
             {
@@ -744,6 +745,10 @@ namespace CableDataCollector
         /// </summary>
         private void mReadDataWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // Cleared at each completion. If the user picks retry in the report,
+            // RetryCapture_EventHandler sets it and restarts the worker, so the reset block below
+            // is skipped and the UI stays in its running state.
+            retryAttempted = false;
             mRun.CaptureEndDate = System.DateTime.Now;
             mRun.EventsCounter = mWork.eventsCounter;
             // Copies the first three counters, so both arrays must hold at least three entries.
@@ -811,10 +816,6 @@ namespace CableDataCollector
                             MessageBoxButton.OK);
                     }
 
-                    // Cleared before the report opens. If the user picks retry in the report,
-                    // RetryCapture_EventHandler sets it and restarts the worker, so the reset
-                    // block below is skipped and the UI stays in its running state.
-                    retryAttempted = false;
                     mWork.Log.AddEntry("Initialisng cpature report");
 
                     CaptureReport captureReportMessage = new CaptureReport(mRun, mWork.OverallStatus.ToString(), mWork.SavedFile.FullName);

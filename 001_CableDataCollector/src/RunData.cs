@@ -704,7 +704,7 @@ namespace CableDataCollector
                 writer.WriteStartDocument();
                 writer.WriteStartElement("Metadata");
 
-                if ((CaseSerial >> 16) == 0)
+                if ((CaseSerial >> 15) == 0)
                 {
                     // Keeps the low 15 bits and pads to four digits: 0x8005 is written as "0005".
                     writer.WriteElementString("HardwareSerialNumber", string.Format("{0:d4}", CaseSerial & 0x7fff));

@@ -228,6 +228,7 @@ namespace CableDataCollector
         public bool GetPorts()
         {
             bool foundone = false;
+            mPortNames.Clear();
             foreach (string port in SerialPort.GetPortNames())
             {
                 foundone = true;
@@ -384,9 +385,9 @@ namespace CableDataCollector
             logObj.AddEntry(problem);
             //Drop bytes upto the next start
             OutputReadBufferContents("*** Buffer Before Dropping Bytes");
-            // The search starts at 7, so at least seven bytes are always dropped, even if a 0x3A
-            // sits earlier. With no later start the whole buffer is discarded.
-            int start_of_next = 7;
+            // The search starts at 1, so the bad start byte is always dropped and a 0x3A just after
+            // it is kept. With no later start the whole buffer is discarded.
+            int start_of_next = 1;
             while ((start_of_next < mResponseBufferNextFreeByte) && (mResponseBuffer[start_of_next] != 0x3A))
             {
                 ++start_of_next;
@@ -440,7 +441,7 @@ namespace CableDataCollector
                 messageToSend[4] = 0;//length -1
             }
 
-            if (data == null)
+            if (data == null || dataLength == 0)
             {
                 messageToSend[5] = 0x00;//reserved
                 messageToSend[6] = 0x00;//checksum

@@ -33,7 +33,7 @@ namespace CableDataCollector
             // then overwrites both names, even one already set.
             if(mConfig.Filter1FileName.Length == 0 || mConfig.Filter2FileName.Length == 0)
             {
-                DirectoryInfo di = new DirectoryInfo(System.IO.Directory.GetCurrentDirectory() + "\\Filters");
+                DirectoryInfo di = new DirectoryInfo(Utils.GetApplicationFolder() + "\\Filters");
                 if (di.Exists)
                 {
                     FileInfo[] rgFiles = di.GetFiles("*.coe");

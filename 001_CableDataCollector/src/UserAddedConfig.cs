@@ -104,10 +104,13 @@ namespace CableDataCollector
             newListF.Sort();
             foreach (float voltageF in newListF)
             {
-                // Sorted values overwrite from index 0. Entries past the numeric count stay as
-                // they were.
+                // Sorted values overwrite from index 0, and the Other entry goes after them.
                 list[i] = voltageF.ToString("F1") + "kV";
                 i++;
+            }
+            if (i < list.Count)
+            {
+                list[i] = "Other...";
             }
         }
     }

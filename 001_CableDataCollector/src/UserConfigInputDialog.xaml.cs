@@ -76,6 +76,11 @@ namespace CableDataCollector
                 testValue = floatValue.ToString("F1");              
 
             }
+            else if (inputType == Constants.UserConfigInputType.CommaSeperatedList)
+            {
+                // Normalised as the list is stored below, so the same list is found.
+                testValue = txtboxUserInput.Text.ToString().Trim(',').Replace(" ", string.Empty);
+            }
             else
             {
                 testValue = txtboxUserInput.Text.ToString();

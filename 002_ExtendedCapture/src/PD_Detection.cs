@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace ExtendedCapture
@@ -52,10 +53,10 @@ namespace ExtendedCapture
 
                 output = reader.ReadToEnd();
             }
-            // The script output must be two comma-separated fields, a boolean then a float, for
-            // example "True,0.42".
+            // The script output must be two comma-separated fields, a boolean then a float with a
+            // dot as its decimal point, for example "True,0.42".
             string[] values = output.Split(',');
-            return new Tuple<bool, float>(bool.Parse(values[0]), float.Parse(values[1]));
+            return new Tuple<bool, float>(bool.Parse(values[0]), float.Parse(values[1], CultureInfo.InvariantCulture));
         }
 
         /// <summary>
