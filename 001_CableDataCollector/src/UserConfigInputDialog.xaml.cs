@@ -78,7 +78,7 @@ namespace CableDataCollector
             }
             else if (inputType == Constants.UserConfigInputType.CommaSeperatedList)
             {
-                // Normalised as the list is stored below, so the same list is found.
+                // Normalised here, and stored so below, so the same list is found.
                 testValue = txtboxUserInput.Text.ToString().Trim(',').Replace(" ", string.Empty);
             }
             else
@@ -126,10 +126,9 @@ namespace CableDataCollector
                         break;
 
                     case (Constants.UserConfigInputType.CommaSeperatedList):
-                        // Outer commas and all spaces are removed before validation, so " A, B
-                        // ,C," is stored as "A,B,C". No unit is appended to a list.
-                        string temp = txtboxUserInput.Text.ToString().Trim(',');
-                        temp = temp.Replace(" ", string.Empty);
+                        // testValue has its outer commas and all spaces removed, so " A, B ,C," is
+                        // stored as "A,B,C". No unit is appended to a list.
+                        string temp = testValue;
                         if (IsCommaSeperatedList(temp) == true)
                         {
                             addedConfigValues.Add(temp);
