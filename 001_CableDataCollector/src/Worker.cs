@@ -73,8 +73,8 @@ namespace CableDataCollector
         }
 
         /// <summary>
-        /// Created on first use, so that nothing opens the serial port until a job talks to the
-        /// instrument.
+        /// Created on first use, so that the serial port worker and the Python wrapper are made
+        /// only when a job talks to the instrument.
         /// </summary>
         private InstrumentReader Reader
         {
