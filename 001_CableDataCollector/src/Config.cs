@@ -97,7 +97,7 @@ namespace CableDataCollector
                 // RootFolder\Log. The value changes at midnight, so a copy kept by a caller goes
                 // on naming the earlier day's file. The year follows the current culture's
                 // calendar.
-                return string.Format(CultureInfo.CurrentCulture, @"{0}\Log\{1:yyyy-MM-dd}-{2}", RootFolder, DateTime.Now, "log.txt");
+                return string.Format(CultureInfo.CurrentCulture, @"{0}\Log\{1:yyyy-MM-dd}-{2}", RootFolder, DateTime.Now, Constants.LOG_PART_FILENAME);
             }
         }
 
@@ -109,7 +109,7 @@ namespace CableDataCollector
                 // Resolves to RootFolder\Settings\Settings.xml. Reading this property creates the
                 // Settings folder if it is missing. It returns null while RootFolder is empty, so
                 // callers must check for null.
-                return this.GetSettingsFile(string.Format(CultureInfo.CurrentCulture, "{0}", "Settings.xml"));
+                return this.GetSettingsFile(Constants.SETTINGS_FILENAME);
             }
         }
 
@@ -122,7 +122,7 @@ namespace CableDataCollector
                 return null;
             }
 
-            var settingsDir = new DirectoryInfo(string.Format(CultureInfo.CurrentCulture, @"{0}\{1}", RootFolder, "Settings"));
+            var settingsDir = new DirectoryInfo(string.Format(CultureInfo.CurrentCulture, @"{0}\{1}", RootFolder, Constants.SETTINGS_FOLDER));
 
             // Creating the folder here means a later write to the returned file does not fail for
             // a missing directory. Create throws if the path is invalid or cannot be written.

@@ -216,7 +216,7 @@ namespace CableDataCollector
                 if (mWork.GetInstrumentAssetData())
                 {
                     // when the instrument is 1 year past its calibration date, inform the user
-                    if (DateTime.Compare(DateTime.Now, this.mRun.CalibrationDate.AddDays(365)) >= 0)
+                    if (DateTime.Compare(DateTime.Now, this.mRun.CalibrationDate.AddDays(Constants.CALIBRATION_PERIOD)) >= 0)
                     {
                         Utils.ShowWarning("It has been detected that the attached instrument has passed the date its next calibration was due. Northwind Instruments recommend that the instrument is returned to be calibrated as soon as possible. \n\nProduct Support: +44 (0)100 000 0000\nproduct-support@northwind-instruments.example", MessageBoxButton.OK);
                     }
@@ -300,7 +300,7 @@ namespace CableDataCollector
         /// </summary>
         private bool ReadConfig()
         {
-            mConfigFile = Utils.GetApplicationFile("Config.xml");
+            mConfigFile = Utils.GetApplicationFile(Constants.CONFIG_FILENAME);
 
             if (mConfigFile.Exists)
             {
@@ -324,7 +324,7 @@ namespace CableDataCollector
                         errors.Add("The DefaultWriteTimeout value is invalid (cannot be 0).");
                     }
                     // Always overridden here, whatever Config.xml holds.
-                    mConfig.SampleRate = "40MHz";
+                    mConfig.SampleRate = InstrumentConstants.SampleRate_40MHz;
 
                     if (errors.Count == 0)
                     {
@@ -371,7 +371,7 @@ namespace CableDataCollector
         private void ReadUserCustomConfig()
         {
             FileInfo userCustomConfig = new FileInfo(string.Format(@"{0}\{1}\{2}", 
-                mConfig.RootFolder, "Settings", "UserConfig.xml"));
+                mConfig.RootFolder, Constants.SETTINGS_FOLDER, Constants.USERCONFIG_FILENAME));
 
             if (userCustomConfig.Exists)
             {
@@ -410,7 +410,7 @@ namespace CableDataCollector
         private void WriteUserCustomConfig()
         {
             string filename = string.Format(@"{0}\{1}\{2}",
-                mConfig.RootFolder, "Settings", "UserConfig.xml");
+                mConfig.RootFolder, Constants.SETTINGS_FOLDER, Constants.USERCONFIG_FILENAME);
 
             if (!File.Exists(filename))
             {
@@ -447,7 +447,7 @@ namespace CableDataCollector
                     // An unreadable file is kept, renamed with a ReadError prefix and a
                     // yyyy-MM-dd-HHmmss timestamp, and a default file is written in its place.
                     string newFileName = string.Format(CultureInfo.CurrentCulture, "{0}\\ReadError-{1:yyyy-MM-dd-HHmmss}-{2}",
-                        mSettingsFile.DirectoryName, DateTime.Now, "Settings.xml");
+                        mSettingsFile.DirectoryName, DateTime.Now, Constants.SETTINGS_FILENAME);
 
                     // The reader is closed before the move because an open handle would block
                     // File.Move. The finally block's second Close is harmless.
@@ -480,8 +480,8 @@ namespace CableDataCollector
         /// </summary>
         private void MoveOldSettingsFile()
         {
-            FileInfo oldSettingsFile = new FileInfo(string.Format(CultureInfo.CurrentCulture, @"{0}\{1}", mConfig.RootFolder, "Settings.xml"));
-            FileInfo newSettingsFile = new FileInfo(string.Format(CultureInfo.CurrentCulture, @"{0}\{1}\{2}", mConfig.RootFolder, "Settings", "Settings.xml"));
+            FileInfo oldSettingsFile = new FileInfo(string.Format(CultureInfo.CurrentCulture, @"{0}\{1}", mConfig.RootFolder, Constants.SETTINGS_FILENAME));
+            FileInfo newSettingsFile = new FileInfo(string.Format(CultureInfo.CurrentCulture, @"{0}\{1}\{2}", mConfig.RootFolder, Constants.SETTINGS_FOLDER, Constants.SETTINGS_FILENAME));
 
             // The new location wins, and a leftover old copy is deleted.
             if (newSettingsFile.Exists)

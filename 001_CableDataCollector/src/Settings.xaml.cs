@@ -171,7 +171,7 @@ namespace CableDataCollector
             var phaseList = new List<String>();
 
             // Uses the root folder as currently edited, which may not be saved yet.
-            string userfilename = string.Format(@"{0}\{1}\{2}", mConfig.RootFolder, @"Settings", "UserConfig.xml");
+            string userfilename = string.Format(@"{0}\{1}\{2}", mConfig.RootFolder, Constants.SETTINGS_FOLDER, Constants.USERCONFIG_FILENAME);
 
             if (Utils.ShowWarning("This will remove all user added customised values for Voltages and Cable Types. Are you sure you want to do this?", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {

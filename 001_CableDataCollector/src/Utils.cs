@@ -36,7 +36,7 @@ namespace CableDataCollector
 
 		public static MessageBoxResult ShowInformation(string message, MessageBoxButton buttons)
 		{
-			return MessageBox.Show(message, "Cable Data Collector", buttons, MessageBoxImage.Information);
+			return MessageBox.Show(message, Constants.MESSAGE_CAPTION, buttons, MessageBoxImage.Information);
 		}
 
 		/// <summary>
@@ -44,32 +44,32 @@ namespace CableDataCollector
 		/// </summary>
 		public static MessageBoxResult ShowQuestion(string message, MessageBoxButton buttons, MessageBoxResult defaultResult)
 		{
-			return MessageBox.Show(message, "Cable Data Collector", buttons, MessageBoxImage.Question, defaultResult);
+			return MessageBox.Show(message, Constants.MESSAGE_CAPTION, buttons, MessageBoxImage.Question, defaultResult);
 		}
 
 		public static MessageBoxResult ShowQuestion(string message, MessageBoxButton buttons)
 		{
-			return MessageBox.Show(message, "Cable Data Collector", buttons, MessageBoxImage.Question);
+			return MessageBox.Show(message, Constants.MESSAGE_CAPTION, buttons, MessageBoxImage.Question);
 		}
 
 		public static MessageBoxResult ShowInformation(string message)
 		{
-			return MessageBox.Show(message, "Cable Data Collector", MessageBoxButton.OK, MessageBoxImage.Information);
+			return MessageBox.Show(message, Constants.MESSAGE_CAPTION, MessageBoxButton.OK, MessageBoxImage.Information);
 		}
 
 		public static MessageBoxResult ShowWarning(string message, MessageBoxButton buttons)
 		{
-			return MessageBox.Show(message, "Cable Data Collector", buttons, MessageBoxImage.Warning);
+			return MessageBox.Show(message, Constants.MESSAGE_CAPTION, buttons, MessageBoxImage.Warning);
 		}
 
 		public static MessageBoxResult ShowError(string message)
 		{
-			return MessageBox.Show(message, "Cable Data Collector", MessageBoxButton.OK, MessageBoxImage.Error);
+			return MessageBox.Show(message, Constants.MESSAGE_CAPTION, MessageBoxButton.OK, MessageBoxImage.Error);
 		}
 
 		public static MessageBoxResult ShowError(string message, MessageBoxButton buttons)
 		{
-			return MessageBox.Show(message, "Cable Data Collector", buttons, MessageBoxImage.Error);
+			return MessageBox.Show(message, Constants.MESSAGE_CAPTION, buttons, MessageBoxImage.Error);
 		}
 	}
 }
