@@ -391,9 +391,9 @@ namespace CableDataCollector
                 CaptureWaveforms(numberOfChannels, tempFileNames, captureSettings, captureType);
             }
 
-            // 34 is the code CaptureWaveforms sends to clear waveforms; it is sent once more after
-            // the last trigger channel.
-            if (!mSerialPortWorker.SendCommand(34, null, 0, ref response))
+            // The clear waveform command that CaptureWaveforms sends is sent once more after the
+            // last trigger channel.
+            if (!mSerialPortWorker.SendCommand(Messages.MESSAGE_CLEAR_WAVEFORM_BUFFER, null, 0, ref response))
             {
                 return Constants.WorkerStatusValues.Failed;
             }
@@ -794,7 +794,7 @@ namespace CableDataCollector
             autoGainRegData[2] = (Byte)(ch3Gain ? 1 : 0);
             autoGainRegData[3] = (Byte)(ch4Gain ? 1 : 0);
 
-            if (!mSerialPortWorker.SendCommand(40, autoGainRegData, 4, ref response))
+            if (!mSerialPortWorker.SendCommand(Messages.MESSAGE_AUTO_GAIN_SETUP, autoGainRegData, 4, ref response))
             {
                 mLastError = "Set register command failed while setting event mode";
                 mCurrentWorker.Log.AddEntry(mLastError, "");
@@ -853,7 +853,7 @@ namespace CableDataCollector
         private bool CheckRFCTConnections()
         {
             byte[] autoGainRegData = new byte[4];
-            bool isCdc3 = mCurrentRun.CdcVersion.Equals(2.ToString());
+            bool isCdc3 = mCurrentRun.CdcVersion.Equals(Constants.CDC_BASE_VERSION.ToString());
             byte[] cTcheckReg = isCdc3
                ? new Byte[] { Convert.ToByte("29", (int)InstrumentConstants.BASE_16),
                                Convert.ToByte("39", (int)InstrumentConstants.BASE_16), Convert.ToByte("49", (int)InstrumentConstants.BASE_16)}
@@ -868,7 +868,7 @@ namespace CableDataCollector
                     0x03,
                     0x03,
             };
-            if (!mSerialPortWorker.SendCommand(38, resetAttenuation, 5, ref autoGainRegData))
+            if (!mSerialPortWorker.SendCommand(Messages.MESSAGE_GAIN_SETUP, resetAttenuation, 5, ref autoGainRegData))
             {
                 mLastError = "Gain Setup command failed while setting event mode";
                 mCurrentWorker.Log.AddEntry(mLastError, "");
@@ -883,7 +883,7 @@ namespace CableDataCollector
 
                 if (isCdc3)
                 {
-                    if (!mSerialPortWorker.SendCommand(42, registerData, 2, ref autoGainRegData))
+                    if (!mSerialPortWorker.SendCommand(Messages.MESSAGE_FSMC_READ, registerData, 2, ref autoGainRegData))
                     {
                         mLastError = "FSMC read command failed while setting event mode";
                         mCurrentWorker.Log.AddEntry(mLastError, "");
@@ -903,7 +903,7 @@ namespace CableDataCollector
                     mCurrentWorker.Log.AddEntry("Checking CDC3 for CT connection");
                     byte[] response = new byte[2];
 
-                    if (!mSerialPortWorker.SendCommandNoLength(42, registerData, ref response))
+                    if (!mSerialPortWorker.SendCommandNoLength(Messages.MESSAGE_FSMC_READ, registerData, ref response))
                     {
                         mLastError = "FSMC read command failed.";
                         mCurrentWorker.Log.AddEntry(mLastError);
@@ -1218,7 +1218,7 @@ namespace CableDataCollector
             while ((waveformToGet < captureSettings.MaxWaveformCount) && !mCurrentWorker.IsCancelled && (attemptCounter < 2) && ! mCurrentRun.SkipCurrentStageFlag && ! timedOut)
             {
                 //Send a command to clear waveforms
-                if (!mSerialPortWorker.SendCommand(34, null, 0, ref response))
+                if (!mSerialPortWorker.SendCommand(Messages.MESSAGE_CLEAR_WAVEFORM_BUFFER, null, 0, ref response))
                 {
                     mLastError = "Could not send clear waveform command for waveform number: " + (waveformToGet + 1).ToString(CultureInfo.CurrentCulture);
                     mCurrentWorker.Log.AddEntry(mLastError);
@@ -1498,16 +1498,16 @@ namespace CableDataCollector
             
             mCurrentWorker.Log.AddEntry("Checking for extended capture on " + description + " data.");
 
-            // These literals must match the SampleRate strings; anything else skips the check.
+            // Any other sample rate skips the check.
             switch (mCurrentConfig.SampleRate)
             {
-                case "40MHz":
+                case InstrumentConstants.SampleRate_40MHz:
                     frequency = 40;
                     break;
-                case "80MHz":
+                case InstrumentConstants.SampleRate_80MHz:
                     frequency = 80;
                     break;
-                case "160MHz":
+                case InstrumentConstants.SampleRate_160MHz:
                     frequency = 160;
                     break;
                 default:
@@ -1784,7 +1784,7 @@ namespace CableDataCollector
             }
             else
             {
-                mCurrentRun.CdcVersion = 2.ToString();
+                mCurrentRun.CdcVersion = Constants.CDC_BASE_VERSION.ToString();
             }
 
             //Get software version numbers

@@ -101,15 +101,15 @@ namespace CableDataCollector
 
             // Reply lengths count words minus one: 5 means (5 + 1) * 2 = 12 payload bytes, and 0
             // means 2.
-            replyLengthsDict.Add(0x24, 5);
-            replyLengthsDict.Add(0x26, 1);
-            replyLengthsDict.Add(0x21, 1);
-            replyLengthsDict.Add(0x23, 1);
-            replyLengthsDict.Add(0x28, 1);
-            replyLengthsDict.Add(0x29, 2);
-            replyLengthsDict.Add(0x20, 29);
-            replyLengthsDict.Add(0x17, 0);
-            replyLengthsDict.Add(0x2A, 0);
+            replyLengthsDict.Add(Messages.MESSAGE_ALC_SETUP, Messages.MESSAGE_ALC_SETUP_REPLY_LENGTH);
+            replyLengthsDict.Add(Messages.MESSAGE_GAIN_SETUP, Messages.MESSAGE_GAIN_SETUP_REPLY_LENGTH);
+            replyLengthsDict.Add(Messages.MESSAGE_GET_WAVEFORM_COMMAND, Messages.MESSAGE_GET_WAVEFORM_REPLY_LENGTH);
+            replyLengthsDict.Add(Messages.MESSAGE_ENABLE_EVENTS, Messages.MESSAGE_ENABLE_EVENTS_REPLY_LENGTH);
+            replyLengthsDict.Add(Messages.MESSAGE_AUTO_GAIN_SETUP, Messages.MESSAGE_AUTO_GAIN_SETUP_LENGTH);
+            replyLengthsDict.Add(Messages.MESSAGE_STATUS_CHECK_COMMAND, Messages.MESSAGE_STATUS_CHECK_COMMAND_LENGTH);
+            replyLengthsDict.Add(Messages.MESSAGE_GET_SYSTEM_INFO, Messages.MESSAGE_GET_SYSTEM_INFO_LENGTH);
+            replyLengthsDict.Add(Messages.MESSAGE_GET_SOFTWARE_VERSION, Messages.MESSAGE_GET_SOFTWARE_VERSION_LENGTH);
+            replyLengthsDict.Add(Messages.MESSAGE_FSMC_READ, Messages.MESSAGE_FSMC_READ_REPLY_LENGTH);
         }
         public bool Open(string comPort)
         {
@@ -335,7 +335,7 @@ namespace CableDataCollector
             {
                 // Every failed check drops bytes through DumpResponse before looping, so each pass
                 // shrinks the buffer and the loop ends.
-                if (mResponseBuffer[0] != 0x3A)
+                if (mResponseBuffer[0] != Messages.MESSAGE_START_BYTE)
                 {
                     DumpResponse("No Start character");
                     continue;
@@ -352,7 +352,7 @@ namespace CableDataCollector
                 }
                 int end_char_pos = responseLength - 1;
 
-                if (mResponseBuffer[end_char_pos] != 0x2E)
+                if (mResponseBuffer[end_char_pos] != Messages.MESSAGE_END_BYTE)
                 {
                     DumpResponse("Incorrect Length or End byte");
                     continue;
@@ -388,7 +388,7 @@ namespace CableDataCollector
             // The search starts at 1, so the bad start byte is always dropped and a 0x3A just after
             // it is kept. With no later start the whole buffer is discarded.
             int start_of_next = 1;
-            while ((start_of_next < mResponseBufferNextFreeByte) && (mResponseBuffer[start_of_next] != 0x3A))
+            while ((start_of_next < mResponseBufferNextFreeByte) && (mResponseBuffer[start_of_next] != Messages.MESSAGE_START_BYTE))
             {
                 ++start_of_next;
             }
@@ -419,8 +419,8 @@ namespace CableDataCollector
             {
                 logObj.AddEntry("Sending Command: 0x" + command.ToString("X2", CultureInfo.CurrentCulture));
             }
-            byte[] messageToSend = new byte[270]; //224+2 command + padding + start + reserved + length + checksum little overboard but fine.
-            messageToSend[0] = 0x3A;// start
+            byte[] messageToSend = new byte[Messages.MAX_MESSAGE_LENGTH]; //224+2 command + padding + start + reserved + length + checksum little overboard but fine.
+            messageToSend[0] = Messages.MESSAGE_START_BYTE;// start
             messageToSend[1] = 0x08;
             messageToSend[2] = 0xFC;
             messageToSend[3] = command;
@@ -445,7 +445,7 @@ namespace CableDataCollector
             {
                 messageToSend[5] = 0x00;//reserved
                 messageToSend[6] = 0x00;//checksum
-                messageToSend[7] = 0x2E;//stop
+                messageToSend[7] = Messages.MESSAGE_END_BYTE;//stop
             }
             else
             {
@@ -455,12 +455,12 @@ namespace CableDataCollector
                 }
                 if (dataLength == adjustedLen)
                 {
-                    messageToSend[5 + dataLength] = 0x2E;//checksum and stop
+                    messageToSend[5 + dataLength] = Messages.MESSAGE_END_BYTE;//checksum and stop
                 }
                 else
                 {//padded so make reserved 0x00
                     messageToSend[5 + dataLength] = 0x00;//reserved
-                    messageToSend[6 + dataLength] = 0x2E;//checksum and stop
+                    messageToSend[6 + dataLength] = Messages.MESSAGE_END_BYTE;//checksum and stop
                 }
             }
             return Send(command, messageToSend, adjustedLen + 6, ref responseData, timeout);
@@ -472,8 +472,8 @@ namespace CableDataCollector
             {
                 logObj.AddEntry("Sending Command: 0x" + command.ToString("X2", CultureInfo.CurrentCulture));
             }
-            byte[] messageToSend = new byte[270]; //224+2 command + padding + start + reserved + length + checksum little overboard but fine.
-            messageToSend[0] = 0x3A;// start
+            byte[] messageToSend = new byte[Messages.MAX_MESSAGE_LENGTH]; //224+2 command + padding + start + reserved + length + checksum little overboard but fine.
+            messageToSend[0] = Messages.MESSAGE_START_BYTE;// start
             messageToSend[1] = 0x08;
             messageToSend[2] = 0xFC;
             messageToSend[3] = command;
@@ -483,13 +483,13 @@ namespace CableDataCollector
             {
                 messageToSend[5] = 0x00;//reserved
                 messageToSend[6] = 0x00;//checksum
-                messageToSend[7] = 0x2E;//stop
+                messageToSend[7] = Messages.MESSAGE_END_BYTE;//stop
             }
             else
             {
                 messageToSend[5] = data[0];
                 messageToSend[6] = data[1];
-                messageToSend[7] = 0x2E;
+                messageToSend[7] = Messages.MESSAGE_END_BYTE;
             }
             return Send(command, messageToSend, 8, ref responseData, timeout);
         }
@@ -506,15 +506,16 @@ namespace CableDataCollector
                 logObj.AddEntry("Send Command: Failed to send: 0x" + command.ToString("X2", CultureInfo.CurrentCulture) + " (" + mLastError + ")");
                 return false;
             }
-            // A positive timeout overrides the 3000 ms default. For command 0x18 with no timeout
-            // the wait is 0, so the loop is skipped and Send returns false right after writing.
+            // A positive timeout overrides the 3000 ms default. For the micro reset with no
+            // timeout the wait is 0, so the loop is skipped and Send returns false right after
+            // writing.
             DateTime start = DateTime.Now;
             int totalTimeOut = 0;
             if (timeout > 0)
             {
                 totalTimeOut = timeout;
             }
-            else if (command != 0x18)
+            else if (command != Messages.MESSAGE_MICRO_RESET)
             {
                 totalTimeOut = 3000;//3000 mS is the longest we should expect for a command responses
             }
@@ -535,10 +536,10 @@ namespace CableDataCollector
 
                         // The success check must come before the failure check below. For commands
                         // under 0x40, command | 0x80 masked with 0x3F equals command again.
-                        if (response[3] == (command | 0x80))
+                        if (response[3] == (command | Messages.MESSAGE_SUCCESS_MASK))
                         {
                             //Received expected response
-                            if (response[1] != 0xFC || response[2] != 0x08)
+                            if (response[1] != Messages.MESSAGE_SOURCE_BYTE || response[2] != Messages.MESSAGE_DEST_BYTE)
                             {
                                 logObj.AddEntry("Bad Source or Destination byte in command response: " + BufferToString(response, 0, responseLength));
                                 return false;
@@ -575,9 +576,10 @@ namespace CableDataCollector
                                     }
                                     return true;
                                 }
-                                // For 0x21, messageToSend[6] is the second payload byte. When it
-                                // is nonzero, a reply with length byte 0 is accepted.
-                                if (command == 0x21 && messageToSend[6] != 0 && response[4] == 0)
+                                // For the get waveform command, messageToSend[6] is the second
+                                // payload byte. When it is nonzero, a reply with length byte 0 is
+                                // accepted.
+                                if (command == Messages.MESSAGE_GET_WAVEFORM_COMMAND && messageToSend[6] != 0 && response[4] == 0)
                                 {//Channel 1 & Short Circuit set
                                     return true;
                                 }
