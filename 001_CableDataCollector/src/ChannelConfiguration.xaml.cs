@@ -28,7 +28,7 @@ namespace CableDataCollector
             this.DataContext = runData;
 
             this.cboPhaseListTPC.Items.Refresh();
-            if (this.runData.CurrentConfiguration.PhaseType.ToString().Equals("Belted Cable"))
+            if (this.runData.CurrentConfiguration.PhaseType.Equals("Belted Cable"))
             {
                 this.cboPhaseListTPC.IsEnabled = false;
             }
@@ -101,7 +101,7 @@ namespace CableDataCollector
                 }
                 // The list now selected, which after "Other..." is the phase list just added.
                 runData.PhaseName = ((PhaseList)cboPhaseListTPC.SelectedItem).Items;
-                if (runData.CurrentConfiguration.PhaseType.ToString().Equals("Single Phase"))
+                if (runData.CurrentConfiguration.PhaseType.Equals("Single Phase"))
                 {
                     cboPhaseItemCh1.IsEnabled = true;
 
@@ -114,7 +114,7 @@ namespace CableDataCollector
                         runData.Ch1Phase = "";
                     }
                 }
-                else if (runData.CurrentConfiguration.PhaseType.ToString().Equals("Three Phase"))
+                else if (runData.CurrentConfiguration.PhaseType.Equals("Three Phase"))
                 {
                     cboPhaseItemCh1.IsEnabled = true;
                     cboPhaseItemCh2.IsEnabled = true;
@@ -138,7 +138,7 @@ namespace CableDataCollector
                         }
                     }
                 }
-                else if (runData.CurrentConfiguration.PhaseType.ToString().Equals("Belted Cable"))
+                else if (runData.CurrentConfiguration.PhaseType.Equals("Belted Cable"))
                 {
                     cboPhaseListTPC.IsEnabled = false;
                     cboPhaseListTPC.SelectedIndex = -1;

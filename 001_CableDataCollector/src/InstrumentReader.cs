@@ -220,7 +220,7 @@ namespace CableDataCollector
             {
                 // Capture opens the active port, runs DoCapture and closes the port. A failure
                 // sets OverallStatus and copies mLastError to ErrorMessage.
-                mCurrentWorker.OverallStatus = mCurrentWorker.OverallStatus = Constants.WorkerStatusValues.Failed;
+                mCurrentWorker.OverallStatus = Constants.WorkerStatusValues.Failed;
                 mCurrentWorker.ErrorMessage = mLastError;
                 return;
             }
@@ -855,10 +855,10 @@ namespace CableDataCollector
             byte[] autoGainRegData = new byte[4];
             bool isCdc3 = mCurrentRun.CdcVersion.Equals(Constants.CDC_BASE_VERSION.ToString());
             byte[] cTcheckReg = isCdc3
-               ? new Byte[] { Convert.ToByte("29", (int)InstrumentConstants.BASE_16),
-                               Convert.ToByte("39", (int)InstrumentConstants.BASE_16), Convert.ToByte("49", (int)InstrumentConstants.BASE_16)}
-               : new Byte[] { Convert.ToByte("23", (int)InstrumentConstants.BASE_16),
-                               Convert.ToByte("33", (int)InstrumentConstants.BASE_16), Convert.ToByte("43", (int)InstrumentConstants.BASE_16)};
+               ? new Byte[] { Convert.ToByte("29", InstrumentConstants.BASE_16),
+                               Convert.ToByte("39", InstrumentConstants.BASE_16), Convert.ToByte("49", InstrumentConstants.BASE_16)}
+               : new Byte[] { Convert.ToByte("23", InstrumentConstants.BASE_16),
+                               Convert.ToByte("33", InstrumentConstants.BASE_16), Convert.ToByte("43", InstrumentConstants.BASE_16)};
             var channelCount = mCurrentConfig.PhaseType.Equals("Three Phase") ? 3 : 1;
             byte[] resetAttenuation = new byte[5]
             {
@@ -973,7 +973,7 @@ namespace CableDataCollector
                 //Put the channel in the front of the  buffer
                 coeffRegData[0] = (byte)channel;
                 // Byte 0 is the channel and byte 1 is zero; coefficients start at byte 2.
-                coeffRegData[1] = (byte)0;
+                coeffRegData[1] = 0;
 
                 //Now start feeding coeffs
                 for (int i = 2; i < (numberOfTaps + 2); i += 2)
@@ -985,12 +985,12 @@ namespace CableDataCollector
                     coeffVal = Convert.ToInt16(tempString);
 
                     //Put it in the buffer
-                    coeffRegData[i] = (byte)((ushort)coeffVal & (int)InstrumentConstants.BYTE_MASK);
+                    coeffRegData[i] = (byte)((ushort)coeffVal & InstrumentConstants.BYTE_MASK);
                     // Each coefficient is packed low byte first. The loop reads one line per two
                     // bytes of numberOfTaps: 56 taps read 28 lines into bytes 2 to 57. A missing
                     // taps line leaves numberOfTaps at 0, so no coefficients are read. More than
                     // 130 taps would index past the 132-byte buffer and end in the catch.
-                    coeffRegData[i + 1] = (byte)((ushort)coeffVal >> (int)InstrumentConstants.SHIFT_ONE_BYTE_RIGHT & (int)InstrumentConstants.BYTE_MASK);
+                    coeffRegData[i + 1] = (byte)((ushort)coeffVal >> InstrumentConstants.SHIFT_ONE_BYTE_RIGHT & InstrumentConstants.BYTE_MASK);
                 }
 
                 fileReader.Close();
@@ -1271,8 +1271,8 @@ namespace CableDataCollector
                             // form the first value, bytes 3 and 2 the second, with the odd byte as
                             // the high part. The third value is fixed at 6144, the number of
                             // samples per waveform.
-                            waveformHeaderData[channel, waveformToGet, 0] = (ushort)(response[1] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[0]);
-                            waveformHeaderData[channel, waveformToGet, 1] = (ushort)(response[3] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[2]);
+                            waveformHeaderData[channel, waveformToGet, 0] = (ushort)(response[1] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[0]);
+                            waveformHeaderData[channel, waveformToGet, 1] = (ushort)(response[3] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[2]);
                             waveformHeaderData[channel, waveformToGet, 2] = 6144; //Not provided by Instrument. Populate with a valid default.
                         }
 
@@ -1361,21 +1361,21 @@ namespace CableDataCollector
                         for (int k = 0; k < (48 * 24 * 8); k = k + 3)
                         {
                             waveformvalues[channel, loc++, waveformToGet] =
-                                (short)((waveformData[channel, k] & (int)InstrumentConstants.BYTE_MASK) << (int)InstrumentConstants.SHIFT_ONE_NIBBLE_LEFT |
-                                (int)((waveformData[channel, k + 1] & (int)InstrumentConstants.UPPER_NIBBLE) >> (int)InstrumentConstants.SHIFT_ONE_NIBBLE_RIGHT));
+                                (short)((waveformData[channel, k] & InstrumentConstants.BYTE_MASK) << InstrumentConstants.SHIFT_ONE_NIBBLE_LEFT |
+                                ((waveformData[channel, k + 1] & InstrumentConstants.UPPER_NIBBLE) >> InstrumentConstants.SHIFT_ONE_NIBBLE_RIGHT));
 
                             waveformvalues[channel, loc++, waveformToGet] =
-                                (short)((waveformData[channel, k + 1] & (int)InstrumentConstants.LOWER_NIBBLE) << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT |
-                                waveformData[channel, k + 2] & (int)InstrumentConstants.BYTE_MASK);
+                                (short)((waveformData[channel, k + 1] & InstrumentConstants.LOWER_NIBBLE) << InstrumentConstants.SHIFT_ONE_BYTE_LEFT |
+                                waveformData[channel, k + 2] & InstrumentConstants.BYTE_MASK);
                         }
 
                         for (int i = 0; i < 6144; i++)
                         {
                             // Samples with the NIBBLE_CMP bit set are widened by OR-ing
                             // EXTEND_SIGN, so the stored shorts carry their sign.
-                            if ((waveformvalues[channel, i, waveformToGet] & (int)InstrumentConstants.NIBBLE_CMP) != 0)
+                            if ((waveformvalues[channel, i, waveformToGet] & InstrumentConstants.NIBBLE_CMP) != 0)
                             {
-                                waveformvalues[channel, i, waveformToGet] = (short)((ushort)waveformvalues[channel, i, waveformToGet] | (int)InstrumentConstants.EXTEND_SIGN);
+                                waveformvalues[channel, i, waveformToGet] = (short)((ushort)waveformvalues[channel, i, waveformToGet] | InstrumentConstants.EXTEND_SIGN);
                             }
                         }
 
@@ -1800,7 +1800,7 @@ namespace CableDataCollector
             // count of 8 fills 4 words.
             for (int i = regStart; i < regCount + regStart; i = i + 2)
             {
-                mCurrentRun.MicroId[j] = (UInt16)((UInt16)response[i + 1] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | (UInt16)response[i]);
+                mCurrentRun.MicroId[j] = (UInt16)(response[i + 1] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[i]);
                 j++;
             }
 
@@ -1810,20 +1810,20 @@ namespace CableDataCollector
             j = 0;
             for (int i = regStart; i < regCount + regStart; i = i + 2)
             {
-                mCurrentRun.Fpgaid[j] = (UInt16)((UInt16)response[i + 1] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | (UInt16)response[i]);
+                mCurrentRun.Fpgaid[j] = (UInt16)(response[i + 1] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[i]);
                 j++;
             }
 
             //Read Case serial
-            mCurrentRun.CaseSerial = (UInt16)((UInt16)response[(int)InstrumentConstants.Register.CASE_SERIAL_UPPER] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | (UInt16)response[(int)InstrumentConstants.Register.CASE_SERIAL_LOWER]);
+            mCurrentRun.CaseSerial = (UInt16)(response[(int)InstrumentConstants.Register.CASE_SERIAL_UPPER] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[(int)InstrumentConstants.Register.CASE_SERIAL_LOWER]);
 
             // Read Calibration Date
-            UInt16 regCalDate = (UInt16)((int)response[(int)InstrumentConstants.Register.CALIBRATION_DATE_UPPER] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | (int)response[(int)InstrumentConstants.Register.CALIBRATION_DATE_LOWER]);
+            UInt16 regCalDate = (UInt16)(response[(int)InstrumentConstants.Register.CALIBRATION_DATE_UPPER] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[(int)InstrumentConstants.Register.CALIBRATION_DATE_LOWER]);
             // Day, month and year are packed in one 16-bit word, and CAL_DATE_BIAS is added to the
             // year field. CalibrationDate is left unchanged when day or month is out of range.
-            UInt16 date = (UInt16)(regCalDate & (int)InstrumentConstants.DATE_MASK);
-            UInt16 month = (UInt16)((regCalDate >> (int)InstrumentConstants.SHIFT_DATE_RIGHT) & (int)InstrumentConstants.MONTH_MASK);
-            UInt16 year = (UInt16)(((regCalDate >> (int)InstrumentConstants.SHIFT_YEAR_RIGHT) & (int)InstrumentConstants.YEAR_MASK) + (int)InstrumentConstants.CAL_DATE_BIAS);
+            UInt16 date = (UInt16)(regCalDate & InstrumentConstants.DATE_MASK);
+            UInt16 month = (UInt16)((regCalDate >> InstrumentConstants.SHIFT_DATE_RIGHT) & InstrumentConstants.MONTH_MASK);
+            UInt16 year = (UInt16)(((regCalDate >> InstrumentConstants.SHIFT_YEAR_RIGHT) & InstrumentConstants.YEAR_MASK) + InstrumentConstants.CAL_DATE_BIAS);
             if (date > 0 && date <= (int)InstrumentConstants.DateRange.MaxDate && month > 0 && month <= (int)InstrumentConstants.DateRange.MaxMonth)
             {
                 mCurrentRun.CalibrationDate = new DateTime(year, month, date);
@@ -1836,7 +1836,7 @@ namespace CableDataCollector
             j = 0;
             for (int i = regStart; i < regStart + regCount; i = i + 2)
             {
-                mCurrentRun.Ch1Cal[j] = (UInt16)((UInt16)response[i + 1] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | (UInt16)response[i]);
+                mCurrentRun.Ch1Cal[j] = (UInt16)(response[i + 1] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[i]);
                 j++;
             }
 
@@ -1846,7 +1846,7 @@ namespace CableDataCollector
             j = 0;
             for (int i = regStart; i < regStart + regCount; i = i + 2)
             {
-                mCurrentRun.Ch2Cal[j] = (UInt16)((UInt16)response[i + 1] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | (UInt16)response[i]);
+                mCurrentRun.Ch2Cal[j] = (UInt16)(response[i + 1] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[i]);
                 j++;
             }
 
@@ -1856,7 +1856,7 @@ namespace CableDataCollector
             j = 0;
             for (int i = regStart; i < regStart + regCount; i = i + 2)
             {
-                mCurrentRun.Ch3Cal[j] = (UInt16)((UInt16)response[i + 1] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | (UInt16)response[i]);
+                mCurrentRun.Ch3Cal[j] = (UInt16)(response[i + 1] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[i]);
                 j++;
             }
 
@@ -1866,7 +1866,7 @@ namespace CableDataCollector
             j = 0;
             for (int i = regStart; i < regStart + regCount; i = i + 2)
             {
-                mCurrentRun.Ch4Cal[j] = (UInt16)((UInt16)response[i + 1] << (int)InstrumentConstants.SHIFT_ONE_BYTE_LEFT | (UInt16)response[i]);
+                mCurrentRun.Ch4Cal[j] = (UInt16)(response[i + 1] << InstrumentConstants.SHIFT_ONE_BYTE_LEFT | response[i]);
                 j++;
             }
 

@@ -283,7 +283,7 @@ namespace CableDataCollector
                 serializer.Serialize(writer, mConfig.Settings);
                 writer.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // During startup mWork is still null, so write failures then are swallowed without
                 // a log entry.
@@ -291,7 +291,6 @@ namespace CableDataCollector
                 {
                     mWork.Log.AddEntry("There was a problem writing the settings file");
                 }
-                string s = ex.ToString();
             }
         }
 

@@ -643,7 +643,7 @@ namespace CableDataCollector
 
         public void RefreshIndividualFileName()
         {
-            var FilenamePortion = new FileInfo(mFileName).Name.ToString(CultureInfo.CurrentCulture);
+            var FilenamePortion = new FileInfo(mFileName).Name;
             // Inserts "_PHASE" before the last underscore, so "S1_C2_007.zip" becomes
             // "S1_C2_PHASE_007.zip". mFileName must be non-empty first, because FileInfo throws
             // ArgumentException on an empty path.

@@ -197,10 +197,9 @@ namespace CableDataCollector
                 int bytesRead = mSerialPort.Read(data, offset, maxLength);
                 return bytesRead;
             }
-            catch (TimeoutException e)
+            catch (TimeoutException)
             {
                 // A timeout is not an error. It reports 0 bytes and leaves LastError unchanged.
-                string s = e.Message;
                 return 0;
             }
             catch (Exception exc)
@@ -502,7 +501,6 @@ namespace CableDataCollector
             }
             if (!Write(messageToSend, totalMessageLength))
             {
-                mLastError = LastError;
                 logObj.AddEntry("Send Command: Failed to send: 0x" + command.ToString("X2", CultureInfo.CurrentCulture) + " (" + mLastError + ")");
                 return false;
             }

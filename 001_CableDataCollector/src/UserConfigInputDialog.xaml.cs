@@ -70,20 +70,20 @@ namespace CableDataCollector
             // Numeric input is reduced to one decimal place before the duplicate test, so "5" and
             // "5.00" both become "5.0" and match an existing "5.0" plus unit. Parsing and
             // formatting use the current culture.
-            if (inputType == Constants.UserConfigInputType.Numeric && IsNumeric(txtboxUserInput.Text.ToString()))
+            if (inputType == Constants.UserConfigInputType.Numeric && IsNumeric(txtboxUserInput.Text))
             {
-                floatValue = float.Parse(txtboxUserInput.Text.ToString());
+                floatValue = float.Parse(txtboxUserInput.Text);
                 testValue = floatValue.ToString("F1");              
 
             }
             else if (inputType == Constants.UserConfigInputType.CommaSeperatedList)
             {
                 // Normalised here, and stored so below, so the same list is found.
-                testValue = txtboxUserInput.Text.ToString().Trim(',').Replace(" ", string.Empty);
+                testValue = txtboxUserInput.Text.Trim(',').Replace(" ", string.Empty);
             }
             else
             {
-                testValue = txtboxUserInput.Text.ToString();
+                testValue = txtboxUserInput.Text;
             }
 
             // The lookup is exact and case-sensitive on the value with the unit appended. A
@@ -94,13 +94,13 @@ namespace CableDataCollector
                 {
 
                     case (Constants.UserConfigInputType.NoType):
-                        addedConfigValues.Add(txtboxUserInput.Text.ToString() + fieldUnit);
+                        addedConfigValues.Add(txtboxUserInput.Text + fieldUnit);
                         
                         break;
 
                     case (Constants.UserConfigInputType.Numeric):
 
-                        if (IsNumeric(txtboxUserInput.Text.ToString()) == true)
+                        if (IsNumeric(txtboxUserInput.Text) == true)
                         {
                             // floatValue was parsed above under the same IsNumeric test, so it
                             // holds the entered number here.
@@ -114,9 +114,9 @@ namespace CableDataCollector
 
                     case (Constants.UserConfigInputType.Text):
 
-                       if (IsText(txtboxUserInput.Text.ToString()) == true)
+                       if (IsText(txtboxUserInput.Text) == true)
                         {
-                            addedConfigValues.Add(txtboxUserInput.Text.ToString() + fieldUnit);
+                            addedConfigValues.Add(txtboxUserInput.Text + fieldUnit);
                         }
                         else
                         {
@@ -128,10 +128,9 @@ namespace CableDataCollector
                     case (Constants.UserConfigInputType.CommaSeperatedList):
                         // testValue has its outer commas and all spaces removed, so " A, B ,C," is
                         // stored as "A,B,C". No unit is appended to a list.
-                        string temp = testValue;
-                        if (IsCommaSeperatedList(temp) == true)
+                        if (IsCommaSeperatedList(testValue) == true)
                         {
-                            addedConfigValues.Add(temp);
+                            addedConfigValues.Add(testValue);
                             
                         }
                         else

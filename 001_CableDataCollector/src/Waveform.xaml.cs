@@ -20,7 +20,7 @@ namespace CableDataCollector
 			InitializeComponent();
 			// Every Waveform binds to the one shared graph configuration, so its settings apply to
 			// all instances.
-			this.DataContext = (object)App.GraphingConfig;
+			this.DataContext = App.GraphingConfig;
 		}
 	}
 
