@@ -853,8 +853,8 @@ namespace CableDataCollector
         private bool CheckRFCTConnections()
         {
             byte[] autoGainRegData = new byte[4];
-            bool isCdc3 = mCurrentRun.CdcVersion.Equals(Constants.CDC_BASE_VERSION.ToString());
-            byte[] cTcheckReg = isCdc3
+            bool isCdc2 = mCurrentRun.CdcVersion.Equals(Constants.CDC_BASE_VERSION.ToString());
+            byte[] cTcheckReg = isCdc2
                ? new Byte[] { Convert.ToByte("29", InstrumentConstants.BASE_16),
                                Convert.ToByte("39", InstrumentConstants.BASE_16), Convert.ToByte("49", InstrumentConstants.BASE_16)}
                : new Byte[] { Convert.ToByte("23", InstrumentConstants.BASE_16),
@@ -881,7 +881,7 @@ namespace CableDataCollector
             {
                 byte[] registerData = new byte[] { cTcheckReg[i], 0x00 };
 
-                if (isCdc3)
+                if (isCdc2)
                 {
                     if (!mSerialPortWorker.SendCommand(Messages.MESSAGE_FSMC_READ, registerData, 2, ref autoGainRegData))
                     {
@@ -1642,16 +1642,16 @@ namespace CableDataCollector
         private void GetChannelWaveformValues(IList<short[]> waveList, int channelkey)
         {
            
-            for (int j = 0; j < waveformvalues.GetLength(0); j++)
+            for (int channel = 0; channel < waveformvalues.GetLength(0); channel++)
             {
                 for (int i = 0; i < waveformvalues.GetLength(2); i++) //Waveform number
                 {
                     var values = new List<short>();
-                    for (int ch = 0; ch < waveformvalues.GetLength(1); ch++) //Sample number
+                    for (int sample = 0; sample < waveformvalues.GetLength(1); sample++) //Sample number
                     {
-                        values.Add((short)waveformvalues.GetValue(j, ch, i));
+                        values.Add((short)waveformvalues.GetValue(channel, sample, i));
                     }
-                    if (j == channelkey)
+                    if (channel == channelkey)
                     {
                         for (int l = 0; l < waveList.Count; l++)
                         {
@@ -1905,7 +1905,7 @@ namespace CableDataCollector
             mSerialPortWorker.Close();
         }
 
-        public void Dispose(bool param)
+        public void Dispose(bool disposing)
         {
             mSerialPortWorker.Close();
         }

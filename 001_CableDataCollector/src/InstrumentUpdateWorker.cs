@@ -698,18 +698,18 @@ namespace CableDataCollector
         {
             // Tries up to seven times, 5 seconds apart, so the wait is at most about 35 seconds.
             // On success the port is closed again, so the caller must reopen it.
-            bool b = false;
+            bool reconnected = false;
             for (int i = 0; i <= 6; i++)
             {
                 System.Threading.Thread.Sleep(5000);
                 if (serialPortWorker.Open(runData.CurrentConfiguration.ActiveInstrumentPort))
                 {
                     serialPortWorker.Close();
-                    b = true;
+                    reconnected = true;
                     break;
                 }
             }
-            return b;
+            return reconnected;
         }
 
         #region IDisposable Implementation
@@ -718,7 +718,7 @@ namespace CableDataCollector
         {
         }
 
-        public void Dispose(bool param)
+        public void Dispose(bool disposing)
         {
         }
 

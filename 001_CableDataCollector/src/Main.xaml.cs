@@ -388,9 +388,9 @@ namespace CableDataCollector
                     mConfig.Voltages.Insert(mConfig.Voltages.Count - 1, voltage);
                 }
 
-                foreach (CableType cble in mConfig.UserAddedConfig.CableTypes)
+                foreach (CableType cableType in mConfig.UserAddedConfig.CableTypes)
                 {
-                    mConfig.CableTypes.Insert(mConfig.CableTypes.Count - 1, cble);
+                    mConfig.CableTypes.Insert(mConfig.CableTypes.Count - 1, cableType);
                 }
 
                 foreach (string phaseName in mConfig.UserAddedConfig.PhaseNames)

@@ -655,15 +655,15 @@ namespace CableDataCollector
         {
             string fileName = CleanFileNamePart(string.Format(CultureInfo.CurrentCulture, "{0}_{1}_", SubstationID, CircuitID));
 
-            var uploadROFolder = new DirectoryInfo(RunFolder);
+            var runFolder = new DirectoryInfo(RunFolder);
 
             int nextFileNumber = 1;
-            if (uploadROFolder.Exists)
+            if (runFolder.Exists)
             {
-                List<int> numberFileFiles = new List<int>();
+                List<int> fileNumbers = new List<int>();
 
                 // Matches every zip whose name starts with the substation and circuit prefix.
-                FileInfo[] files = uploadROFolder.GetFiles(string.Format(CultureInfo.CurrentCulture, "{0}*.zip", fileName));
+                FileInfo[] files = runFolder.GetFiles(string.Format(CultureInfo.CurrentCulture, "{0}*.zip", fileName));
                 if (files.Count() > 0)
                 {
                     foreach (var file in files)
@@ -671,13 +671,13 @@ namespace CableDataCollector
                         var number = GetCaptureNumberFromFileName(file.Name);
                         // Every zip matching the prefix must carry digits in those three
                         // characters, or Convert throws FormatException.
-                        numberFileFiles.Add(Convert.ToInt32(number, CultureInfo.CurrentCulture));
+                        fileNumbers.Add(Convert.ToInt32(number, CultureInfo.CurrentCulture));
                     }
 
-                    numberFileFiles.Sort();
+                    fileNumbers.Sort();
                     // Numbering continues from the highest number found and gaps are not refilled:
                     // with 001 and 003 present the next is 004.
-                    nextFileNumber = numberFileFiles.Last() + 1;
+                    nextFileNumber = fileNumbers.Last() + 1;
 
                 }
             }
@@ -844,13 +844,13 @@ namespace CableDataCollector
             XmlDocument editXML = new XmlDocument { PreserveWhitespace = false };
             editXML.Load(exportFileName);
 
-            XmlNode hardwareinfo = editXML.CreateNode(XmlNodeType.Element, "FileMD5", "");
-            hardwareinfo.InnerText = Convert.ToBase64String(headerMd5Sum);
+            XmlNode fileMd5Node = editXML.CreateNode(XmlNodeType.Element, "FileMD5", "");
+            fileMd5Node.InnerText = Convert.ToBase64String(headerMd5Sum);
 
-            XmlNode rootnode = editXML.DocumentElement.LastChild;
+            XmlNode lastNode = editXML.DocumentElement.LastChild;
             // LastChild of the root is the last element written above, so FileMD5 always ends up
             // as the final child of Metadata.
-            editXML.DocumentElement.InsertAfter(hardwareinfo, rootnode);
+            editXML.DocumentElement.InsertAfter(fileMd5Node, lastNode);
             editXML.Save(exportFileName);
         }
 

@@ -11,14 +11,14 @@ namespace ExtendedCapture
 
     public class PythonWrapper : IPdNoiseCheck
     {
-        private const string _relayScriptName = "analyze.py";
+        private const string _defaultScriptName = "analyze.py";
         
         public bool IsPythonScriptAvailable
         {
             get => System.IO.File.Exists(_scriptName);
         }
         
-        public PythonWrapper(string executable = "python.exe") : this(executable, "analyze.py")
+        public PythonWrapper(string executable = "python.exe") : this(executable, _defaultScriptName)
         { }
         private readonly string _pythonExecutableName = "python.exe";
         private readonly string _scriptName = "PD_noise_check.py";
